@@ -19,7 +19,7 @@ namespace MBSettingDL
             while (DecSTR != EncSTR);
             try
             {
-                Download(Constants.SETTING_URL, Constants.LOCAL_PATH);
+                Download(Environment.GetEnvironmentVariable("SETTING_URL") ?? Constants.SETTING_URL, Constants.LOCAL_PATH);
                 Console.WriteLine("Operation successfull.");
             }
             catch (WebException ex)
