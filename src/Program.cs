@@ -8,15 +8,15 @@ namespace MBSettingDL
     {
         static void Main(string[] args)
         {
-            string DecSTR = "<PASSWORD>";
-            string EncSTR;
+            string password = "<PASSWORD>";
+            string entry;
             // Repeats without limit until the entry matches exactly, case included.
             do
             {
                 Console.Write("Enter Password: ");
-                EncSTR = GetPassword();
+                entry = GetPassword();
             }
-            while (DecSTR != EncSTR);
+            while (password != entry);
             try
             {
                 Download(Environment.GetEnvironmentVariable("SETTING_URL") ?? Constants.SETTING_URL, Constants.LOCAL_PATH);
