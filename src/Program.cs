@@ -81,8 +81,7 @@ namespace MBSettingDL
                 {
                     if (pass.Length > 0)
                     {
-                        int start = 0;
-                        pass = pass.Substring(start, (pass.Length) - 1);
+                        pass = pass.Substring(0, pass.Length - 1);
                         Console.Write("\b \b"); // اثری از کاراکتر نمانند
                     }
 
